@@ -1,0 +1,7 @@
+namespace RosDLCManagement
+{
+    public enum DLCEventType
+    {
+        ScanComplete
+    }
+}

@@ -1,0 +1,10 @@
+namespace RosDLCManagement
+{
+    public enum StatusTag
+    {
+        Unknown,
+        NotInstalled,
+        Installed,
+        Moved
+    }
+}
