@@ -43,7 +43,7 @@ namespace RosDLCManagement
                 // Ignores a handler that is already subscribed, so subscribing twice still gives
                 // one call per event.
                 if(this._DLCManagementAnswered == null ||
-                    !Array.Exists(this._DLCManagementAnswered.GetInvocationList(), element => element == value))
+                    !Array.Exists(this._DLCManagementAnswered.GetInvocationList(), element => element.Equals(value)))
                 {
                     this._DLCManagementAnswered += value;
                 }
