@@ -2,9 +2,12 @@
  * Stand-in for Windows' kernel32, so that the program's NativeMethods run under Mono on Linux.
  * It exports only the four calls that NativeMethods makes, under kernel32's own names, and does
  * their work with the POSIX calls. Strings go as UTF-16 with Windows' backslashes; paths are
- * turned into UTF-8 with '/' (iconv). A HANDLE is the file descriptor.
+ * turned into UTF-8 with '/' (iconv). A HANDLE is the file descriptor. Preloaded, it also stands in
+ * for one rule of Windows' RemoveDirectoryW (see unlink below).
  * Build: gcc -shared -fPIC -o stubs/libkernel32.so stubs/kernel32.c
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <fcntl.h>
 #include <iconv.h>
 #include <stdint.h>
@@ -105,4 +108,26 @@ uint32_t GetFinalPathNameByHandleW(HANDLE hFile, WCHAR *lpszFilePath, uint32_t c
 int CloseHandle(HANDLE hObject)
 {
     return close((int)(intptr_t)hObject) == 0;
+}
+
+/* Windows removes a directory link named with a trailing backslash, and only the link. Mono's
+ * Directory.Delete does the same by unlinking the link, but "link/" fails with ENOTDIR, so for a
+ * link the trailing '/' is dropped before the C library's own unlink is called. */
+int unlink(const char *pathname)
+{
+    static int (*next)(const char *);
+    char path[4096];
+    size_t n = strlen(pathname);
+    struct stat st;
+    if (!next) {
+        next = (int (*)(const char *))dlsym(RTLD_NEXT, "unlink");
+    }
+    if (n > 1 && n < sizeof path && pathname[n - 1] == '/') {
+        memcpy(path, pathname, n - 1);
+        path[n - 1] = '\0';
+        if (lstat(path, &st) == 0 && S_ISLNK(st.st_mode)) {
+            return next(path);
+        }
+    }
+    return next(pathname);
 }
