@@ -173,6 +173,12 @@ namespace RosDLCManagement
             return isSymbolic;
         }
 
+        private bool isSameFolder(string path, string otherPath)
+        {
+            // The rule CopyAll uses to skip copying a folder onto itself.
+            return new DirectoryInfo(path).FullName.ToLower() == new DirectoryInfo(otherPath).FullName.ToLower();
+        }
+
         // ********** MOVING FUNCTIONALITY
         public int GetMovingTotalProgress()
         {
@@ -284,14 +290,14 @@ namespace RosDLCManagement
                 CopyAll(sourceDI, targetDI, true, worker, ref progress);
 
                 // delete old folder
-                if (Directory.Exists(this.realTagPath))
+                if (Directory.Exists(this.realTagPath) && !this.isSameFolder(this.realTagPath, this.newRealTagPath))
                 {
-                    // Removes the old real folders that the links pointed to. The links themselves
-                    // are replaced below.
+                    // Removes the old real folders that the links pointed to. A folder that is also
+                    // the new place was not copied and stays. The links themselves are replaced below.
                     Directory.Delete(this.realTagPath, true);
                 }
 
-                if (Directory.Exists(this.realDownloadPath))
+                if (Directory.Exists(this.realDownloadPath) && !this.isSameFolder(this.realDownloadPath, this.newRealDownloadPath))
                 {
                     Directory.Delete(this.realDownloadPath, true);
                 }
@@ -329,12 +335,12 @@ namespace RosDLCManagement
                 CopyAll(sourceDI, targetDI, true, worker, ref progress);
 
                 // delete old folder
-                if (Directory.Exists(this.currentTagPath))
+                if (Directory.Exists(this.currentTagPath) && !this.isSameFolder(this.currentTagPath, this.newRealTagPath))
                 {
                     Directory.Delete(this.currentTagPath, true);
                 }
 
-                if (Directory.Exists(this.currentDownloadPath))
+                if (Directory.Exists(this.currentDownloadPath) && !this.isSameFolder(this.currentDownloadPath, this.newRealDownloadPath))
                 {
                     Directory.Delete(this.currentDownloadPath, true);
                 }
@@ -357,10 +363,11 @@ namespace RosDLCManagement
             }
 
             // make a symblic path from unity
-            if (Directory.Exists(this.currentTagPath))
+            if (Directory.Exists(this.currentTagPath) && !this.isSameFolder(this.currentTagPath, this.newRealTagPath))
             {
                 // The link path must be free before the link is created. After a copy this removes
-                // the old folder or the old link left at that place.
+                // the old folder or the old link left at that place. A folder that is itself the new
+                // place stays, and no link can be made over it.
                 Directory.Delete(this.currentTagPath, true);
             }
 
@@ -374,7 +381,7 @@ namespace RosDLCManagement
 
 
 
-            if (Directory.Exists(this.currentDownloadPath))
+            if (Directory.Exists(this.currentDownloadPath) && !this.isSameFolder(this.currentDownloadPath, this.newRealDownloadPath))
             {
                 Directory.Delete(this.currentDownloadPath, true);
             }

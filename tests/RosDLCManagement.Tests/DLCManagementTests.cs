@@ -133,6 +133,23 @@ namespace RosDLCManagement.Tests
             Assert.Equal(StatusTag.Moved, management.status);
             Assert.Equal(Path.Combine(root, "second", DLCManagement.companyName) + "\\", management.realTagPath);
             Assert.Equal(Path.Combine(root, "second", DLCManagement.companyName + "_" + DLCManagement.productName) + "\\", management.realDownloadPath);
+
+            // Moving to the place it is already in copies nothing, so nothing may be deleted.
+            management = Move(Place("second"), out _, new List<int>());
+            Assert.Equal("inner", File.ReadAllText(Path.Combine(tagPath, "sub", "inner.json")));
+            Assert.Equal("data", File.ReadAllText(Path.Combine(downloadPath, "data.bundle")));
+            Assert.Equal(StatusTag.Moved, management.status);
+        }
+
+        [Fact]
+        public void MoveFromInstalledKeepsAFolderThatIsAlreadyAtTheNewPlace()
+        {
+            Install();
+            DLCManagement management = Move(Path.GetDirectoryName(tagPath) + sep, out _, new List<int>());
+
+            Assert.Equal("inner", File.ReadAllText(Path.Combine(tagPath, "sub", "inner.json")));
+            Assert.Equal("data", File.ReadAllText(Path.Combine(downloadPath, "data.bundle")));
+            Assert.Equal(StatusTag.Installed, management.status);
         }
 
         [Fact]
