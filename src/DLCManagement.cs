@@ -363,11 +363,12 @@ namespace RosDLCManagement
             }
 
             // make a symblic path from unity
-            if (Directory.Exists(this.currentTagPath) && !this.isSameFolder(this.currentTagPath, this.newRealTagPath))
+            if (Directory.Exists(this.currentTagPath) && this.status != StatusTag.NotInstalled && !this.isSameFolder(this.currentTagPath, this.newRealTagPath))
             {
                 // The link path must be free before the link is created. After a copy this removes
                 // the old folder or the old link left at that place. A folder that is itself the new
-                // place stays, and no link can be made over it.
+                // place, or that NotInstalled found alone and did not copy, stays, and no link can be
+                // made over it.
                 Directory.Delete(this.currentTagPath, true);
             }
 
@@ -381,7 +382,7 @@ namespace RosDLCManagement
 
 
 
-            if (Directory.Exists(this.currentDownloadPath) && !this.isSameFolder(this.currentDownloadPath, this.newRealDownloadPath))
+            if (Directory.Exists(this.currentDownloadPath) && this.status != StatusTag.NotInstalled && !this.isSameFolder(this.currentDownloadPath, this.newRealDownloadPath))
             {
                 Directory.Delete(this.currentDownloadPath, true);
             }

@@ -163,6 +163,17 @@ namespace RosDLCManagement.Tests
         }
 
         [Fact]
+        public void MoveFromNotInstalledKeepsAFolderFoundAlone()
+        {
+            Directory.CreateDirectory(tagPath);
+            File.WriteAllText(Path.Combine(tagPath, "tag.json"), "tag");
+            DLCManagement management = Move(Place("new"), out _, new List<int>());
+
+            Assert.Equal("tag", File.ReadAllText(Path.Combine(tagPath, "tag.json")));
+            Assert.True(IsLink(downloadPath));
+        }
+
+        [Fact]
         public void StartWithAnEmptyPlacePrintsTheStatusAndMovesNothing()
         {
             Install();
