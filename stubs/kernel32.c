@@ -1,9 +1,9 @@
 /*
  * Stand-in for Windows' kernel32, so that the program's NativeMethods run under Mono on Linux.
- * It exports only the four calls that NativeMethods makes, under kernel32's own names, and does
+ * It exports the four calls that NativeMethods makes, under kernel32's own names, and does
  * their work with the POSIX calls. Strings go as UTF-16 with Windows' backslashes; paths are
- * turned into UTF-8 with '/' (iconv). A HANDLE is the file descriptor. Preloaded, it also stands in
- * for one rule of Windows' RemoveDirectoryW (see unlink below).
+ * turned into UTF-8 with '/' (iconv). A HANDLE is the file descriptor. Preloaded, it also wraps the
+ * C library's unlink for one rule of Windows' RemoveDirectoryW (see unlink below).
  * Build: gcc -shared -fPIC -o stubs/libkernel32.so stubs/kernel32.c
  */
 #define _GNU_SOURCE
