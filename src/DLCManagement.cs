@@ -96,14 +96,14 @@ namespace RosDLCManagement
             bool isDownload = Directory.Exists(this.currentDownloadPath);
 
             // Both folders must exist. If only one exists, the state counts as NotInstalled.
-            if (isTag && isDownload != false)
+            if (isTag && isDownload)
             {
                 bool isTagSymbolic = this.isSymbolic(this.currentTagPath);
                 bool isDownloadSymbolic = this.isSymbolic(this.currentDownloadPath);
 
                 // Moved only when both folders are reparse points. If just one is linked, the
                 // state is Installed and the real paths are cleared.
-                if (isTagSymbolic && isDownloadSymbolic != false)
+                if (isTagSymbolic && isDownloadSymbolic)
                 {
                     this.status = StatusTag.Moved;
 
