@@ -156,11 +156,9 @@ namespace RosDLCManagement
 
         private string getSymbolicLinkePath(string path)
         {
-            string resultString = NativeMethods.GetFinalPathName(path);
-
             // Drops the first four characters of the resolved name, which assumes a four-character
             // prefix on it.
-            return resultString.Substring(4);
+            return NativeMethods.GetFinalPathName(path).Substring(4);
         }
 
         private bool isSymbolic(string path)
@@ -168,9 +166,7 @@ namespace RosDLCManagement
             DirectoryInfo pathInfo = new DirectoryInfo(path);
 
             // Any reparse point passes this test, not only a symbolic link.
-            bool isSymbolic = (pathInfo.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-
-            return isSymbolic;
+            return (pathInfo.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
         }
 
         private bool isSameFolder(string path, string otherPath)
